@@ -16,6 +16,7 @@ using RestSharp;
 using Token = OAuth.Token;
 using System.Security;
 using RestSharp.Authenticators;
+using MimeTypes;
 
 namespace NORDALIN
 {
@@ -586,7 +587,7 @@ namespace NORDALIN
                             docName = Path.GetFileNameWithoutExtension(uploadParams.FilePath);
                         }
 
-                        Tuple<string, string> uploadResult = await AddinsCommonBatch.BatchCreateDocumentAsync(batchId, fileName, docName, uploadParams.ParentId, uploadParams.DefinitionId, uploadParams.Publish, uploadParams.CorporateValue, uploadParams.Comment);
+                        Tuple<string, string> uploadResult = await AddinsCommonBatch.BatchCreateDocumentAsync(batchId, fileName, docName, uploadParams.ParentId, uploadParams.DefinitionId, uploadParams.Publish, uploadParams.CorporateValue, uploadParams.Comment, uploadParams.Catalogues, null, null);
 
                         string newDocumentId = uploadResult.Item1;
                         string contentId = uploadResult.Item2;

@@ -1,8 +1,6 @@
 using System;
 using System.Dynamic;
 using Newtonsoft.Json;
-using OAuthenticator;
-using MIVITIXLogging;
 using static System.Net.Mime.MediaTypeNames;
 
 namespace NORDALIN {
@@ -12,6 +10,31 @@ namespace NORDALIN {
   public class EcmIdAndType {
     public string Id { get; set; }
     public string Type { get; set; }
+  }
+
+  public class EcmFolder {
+    public string Id { get; set; }
+    public string Name { get; set; }
+  }
+
+  public class EcmFile {
+    public string Id { get; set; }
+    public string Name { get; set; }
+  }
+
+  public class EcmElectronicObject {
+    public string Id { get; set; }
+    public string Name { get; set; }
+  }
+
+  public class EcmField {
+    public string Id { get; set; }
+    public string Name { get; set; }
+  }
+
+  public class EcmDefinition {
+    public string Id { get; set; }
+    public string Name { get; set; }
   }
 
   public class EcmRendition {
