@@ -3,6 +3,7 @@
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -66,9 +67,19 @@ namespace AddinsCommon.UI
         /// </summary>
         public static string[] Ask(string title, string message, bool canCancel, params string[] fields)
         {
+            // The modal loop installs a WinForms context on the calling thread; it is put back afterwards, so
+            // that the caller's awaits don't wait for a message loop that the thread doesn't run.
+            SynchronizationContext context = SynchronizationContext.Current;
             using (var form = new PromptForm(title, message, canCancel, fields))
             {
-                return form.ShowDialog() == DialogResult.OK ? form._boxes.Select(b => b.Text).ToArray() : null;
+                try
+                {
+                    return form.ShowDialog() == DialogResult.OK ? form._boxes.Select(b => b.Text).ToArray() : null;
+                }
+                finally
+                {
+                    SynchronizationContext.SetSynchronizationContext(context);
+                }
             }
         }
     }
