@@ -16,11 +16,21 @@ namespace NORDALIN
         const string JsonMediaType = "application/json";
         const string BatchContentMediaType = "application/vnd.com.objective.inform+json; v=1.0";
 
-        HttpClient _httpClient;
+        Func<HttpClient> _getHttpClient;
 
-        public AddinsCommonBatch(HttpClient httpClient)
+        HttpClient _httpClient => _getHttpClient();
+
+        public AddinsCommonBatch(HttpClient httpClient) : this(() => httpClient)
         {
-            _httpClient = httpClient;
+        }
+
+        /// <summary>
+        /// Reads the client on each call, so that an Ecm whose bearer token is renewed hands on its
+        /// new client.
+        /// </summary>
+        internal AddinsCommonBatch(Func<HttpClient> getHttpClient)
+        {
+            _getHttpClient = getHttpClient;
         }
 
         /// <summary>
@@ -127,12 +137,12 @@ namespace NORDALIN
             CancellationToken cancellationToken = default(CancellationToken)
         )
         {
-            // The file stream is owned by the StreamContent and is not disposed here; the file
-            // stays open for reading until that content is released.
+            // The file stream is owned by the StreamContent; disposing the content at the end of
+            // the upload closes the file.
             StreamContent sc = new StreamContent(new FileStream(filePath, FileMode.Open, FileAccess.Read));
             // Progress is reported through the callback as bytes are written, in steps of 4096
             // bytes.
-            var content = new ProgressMultipartFormDataContent(progress, 4096);
+            using var content = new ProgressMultipartFormDataContent(progress, 4096);
 
             // The part must be named "content"; the file name sent is the path's last segment,
             // e.g. "C:\\a\\b.pdf" becomes "b.pdf".

@@ -41,7 +41,7 @@ namespace NORDALIN
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             serverUri = serverUri.TrimEnd('/');
-            HttpClient client = new HttpClient {BaseAddress = new Uri(serverUri)};
+            using HttpClient client = new HttpClient {BaseAddress = new Uri(serverUri)};
             HttpResponseMessage response = await client.GetAsync($"{serverUri}/api/currentuser");
             if (response.StatusCode != HttpStatusCode.Unauthorized)
             {
@@ -153,7 +153,7 @@ namespace NORDALIN
 
             CheckAuthenticated();
 
-            AddinsCommonBatch = new AddinsCommonBatch(Client);
+            AddinsCommonBatch = new AddinsCommonBatch(() => Client);
         }
 
         ~Ecm()

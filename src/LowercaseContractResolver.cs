@@ -13,9 +13,9 @@ namespace NORDALIN
         /// </summary>
         protected override string ResolvePropertyName(string propertyName)
         {
-            // ToLower uses the current culture, so the same property name can come out differently
-            // on machines with different culture settings.
-            return propertyName.ToLower();
+            // ToLowerInvariant, so the name is the same whatever the machine's culture (a Turkish
+            // culture would turn the I of "Id" into a dotless i).
+            return propertyName.ToLowerInvariant();
         }
     }
 }

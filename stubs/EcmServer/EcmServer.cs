@@ -174,7 +174,7 @@ namespace EcmStub
             string authorization = request.Headers["Authorization"] ?? "";
             bool signedIn = _auth == "none"
                 || _auth == "basic" && authorization == "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(_user))
-                || _auth == "bearer" && authorization.StartsWith("Bearer ") && authorization.Length > 7
+                || _auth == "bearer" && authorization.StartsWith("Bearer ") && Unexpired(authorization.Substring(7))
                 || _auth == "negotiate" && authorization.StartsWith("Negotiate ");
             if (!signedIn)
             {
@@ -389,6 +389,22 @@ namespace EcmStub
         private string NewId()
         {
             return $"N{++_nextId}";
+        }
+
+        /// <summary>
+        /// Whether a JWT's "exp" claim, in seconds since 1970, is still ahead.
+        /// </summary>
+        private static bool Unexpired(string token)
+        {
+            string[] parts = token.Split('.');
+            if (parts.Length < 2)
+            {
+                return false;
+            }
+            string payload = parts[1].Replace('-', '+').Replace('_', '/');
+            payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
+            long? exp = (long?)JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(payload)))["exp"];
+            return exp > DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         }
 
         private static string Id(JToken o)

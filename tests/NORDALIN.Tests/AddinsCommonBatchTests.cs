@@ -42,6 +42,31 @@ namespace NORDALIN.Tests
         }
 
         [Fact]
+        public async Task UploadDocumentsRenewsAnExpiredBearerToken()
+        {
+            OAuth.OAuthenticator.Lifetime = TimeSpan.FromSeconds(3);
+            try
+            {
+                using (var server = new TestServer("bearer"))
+                using (var ecm = new Ecm(new EcmParams(server.Url) { AuthType = EcmAuthType.Bearer, OAuthParams = new EcmOAuthParams("word-addin") }))
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(4.5));
+                    var batch = new EcmBatchUploadParams();
+                    batch.BatchItems.Add(Tuple.Create(new EcmUploadDocumentParams("F2", TestServer.File("Late.txt", "late")), (EcmLinkParams)null));
+
+                    EcmBatchUploadResult result = (await ecm.UploadDocuments(batch, (done, total) => { })).Single();
+
+                    Assert.Null(result.Exception);
+                    Assert.Equal("Late", (await ecm.GetDocument(result.NewDocumentId)).Name);
+                }
+            }
+            finally
+            {
+                OAuth.OAuthenticator.Lifetime = TimeSpan.FromHours(1);
+            }
+        }
+
+        [Fact]
         public async Task CancelledBatchLeavesNoDocument()
         {
             using (var server = new TestServer())

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -156,7 +157,12 @@ namespace NORDALIN.Tests
 
                 List<EcmCatalogueValues> values = await ecm.GetElectronicObjectCatalogueValues("E1");
                 values[0].FieldValues[1].Values = new List<EcmValue> { new EcmValue { Value = "2027" } };
-                await ecm.UpdateElectronicObjectCatalogueValues("E1", values);
+                // The JSON keys ("id") must not depend on the culture: a Turkish one lowercases I to a dotless i.
+                CultureInfo culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+                Task update = ecm.UpdateElectronicObjectCatalogueValues("E1", values);
+                CultureInfo.CurrentCulture = culture;
+                await update;
 
                 List<EcmFieldValues> fields = (await ecm.GetElectronicObjectCatalogueValues("E1"))[0].FieldValues;
                 Assert.Equal(new[] { "Initech", "2027" }, fields.Select(f => f.Values.Single().Value));

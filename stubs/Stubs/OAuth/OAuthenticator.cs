@@ -15,6 +15,11 @@ namespace OAuth
         private readonly string _clientId;
         private string _accessToken;
 
+        /// <summary>
+        /// How long a new token lasts: an hour, unless a test sets it shorter.
+        /// </summary>
+        public static TimeSpan Lifetime { get; set; } = TimeSpan.FromHours(1);
+
         public OAuthenticator(string baseUrl, string clientId)
         {
             _baseUrl = baseUrl.TrimEnd('/');
@@ -22,12 +27,12 @@ namespace OAuth
         }
 
         /// <summary>
-        /// Makes a new access token: an unsigned JWT whose subject is the client id and which expires one
-        /// hour from now. No window is shown, so nothing is ever cancelled.
+        /// Makes a new access token: an unsigned JWT whose subject is the client id and which expires
+        /// <see cref="Lifetime"/> from now. No window is shown, so nothing is ever cancelled.
         /// </summary>
         public bool RefreshTokens(bool interactive, long ownerWindow, int width, int height, ref bool cancelled, bool useBrowser)
         {
-            var token = new JwtSecurityToken(claims: new[] { new Claim("sub", _clientId) }, expires: DateTime.UtcNow.AddHours(1));
+            var token = new JwtSecurityToken(claims: new[] { new Claim("sub", _clientId) }, expires: DateTime.UtcNow.Add(Lifetime));
             _accessToken = new JwtSecurityTokenHandler().WriteToken(token);
             cancelled = false;
             return true;
