@@ -76,7 +76,7 @@ namespace NORDALIN
             // AddinsCommon.FlexMemoryStream
             // [memory content here]
             // I'll just assume they always assign it this way
-            using (var memoryStream = data.GetData("ObjectiveObjectIds") as MemoryStream)
+            using (var memoryStream = data.GetData(_objectiveIdsFormat) as MemoryStream)
             {
                 // If the data is not a MemoryStream, the cast gives null and the StreamReader
                 // constructor throws.
