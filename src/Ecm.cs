@@ -884,7 +884,7 @@ namespace NORDALIN
                     return await SendAsync<List<EcmLinkType>>(HttpMethod.Get, $"api/resources/linktypes", range);
                 }
 
-                List<EcmLinkType> defs = new List<EcmLinkType>();
+                List<EcmLinkType> linkTypes = new List<EcmLinkType>();
                 bool more = true;
 
                 from = 0;
@@ -894,7 +894,7 @@ namespace NORDALIN
                     try
                     {
                         RangeHeaderValue range = new RangeHeaderValue(from, to);
-                        defs.AddRange(await SendAsync<List<EcmLinkType>>(HttpMethod.Get, "api/resources/linktypes", range, false));
+                        linkTypes.AddRange(await SendAsync<List<EcmLinkType>>(HttpMethod.Get, "api/resources/linktypes", range, false));
                         // If a version is deleted while this loop is running then we may end up with an overlap and some repeated versions
                         // but we shouldn't end up missing anything.
 
@@ -913,7 +913,7 @@ namespace NORDALIN
                         more = false;
                     }
                 }
-                return defs;
+                return linkTypes;
             }
         }
 
@@ -1073,9 +1073,9 @@ namespace NORDALIN
                     NullValueHandling = NullValueHandling.Ignore,
                     ContractResolver = new LowercaseContractResolver()
                 };
-                string ms = JsonConvert.SerializeObject(content, Formatting.Indented, settings);
+                string json = JsonConvert.SerializeObject(content, Formatting.Indented, settings);
 
-                httpContent = new StringContent(ms);
+                httpContent = new StringContent(json);
                 httpContent.Headers.ContentType = new MediaTypeHeaderValue("application/json");
             }
             return httpContent;
