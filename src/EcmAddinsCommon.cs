@@ -113,7 +113,7 @@ namespace NORDALIN
             await _mainManager.ExecuteAsync(async () =>
             {
                 var serverApi = await _mainManager.CheckServerApiAsync();
-                var complete = await new ReleaseDialog().ShowAsync(hwnd, _mainManager.ApplicationName, versionId, serverApi);
+                await new ReleaseDialog().ShowAsync(hwnd, _mainManager.ApplicationName, versionId, serverApi);
                 // The dialog result is not looked at; true is returned once the dialog has been
                 // shown.
                 return true;
